@@ -168,7 +168,7 @@ public sealed class App : System.Windows.Application
                         }
                     }
                     if (healthySince is System.DateTime healthy && System.DateTime.UtcNow - healthy >= System.TimeSpan.FromSeconds(30))
-                        renderer.PromoteIfTrial();
+                        renderer.Confirm();
                 }
                 catch (System.Runtime.InteropServices.COMException) { }
                 catch (System.ObjectDisposedException) { }
