@@ -107,6 +107,7 @@ public sealed class App : System.Windows.Application
             System.IO.Directory.CreateDirectory(owner);
             rendererLock = new(System.IO.Path.Combine(owner, "update.lock"), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None);
             renderer = new RendererCache(owner, bundle);
+            renderer.BeginTrial();
         }
         catch (System.IO.IOException) { renderer = null; }
         var rendererFolder = renderer?.Folder ?? bundle;
@@ -163,7 +164,7 @@ public sealed class App : System.Windows.Application
                         healthySince = null;
                         if (System.DateTime.UtcNow - unhealthySince >= System.TimeSpan.FromSeconds(20))
                         {
-                            rendererFolder = renderer.Folder; unhealthySince = System.DateTime.UtcNow;
+                            renderer.Rollback(); rendererFolder = renderer.Folder; unhealthySince = System.DateTime.UtcNow;
                             view.CoreWebView2.Navigate(Origin + "/player");
                         }
                     }
