@@ -1,10 +1,10 @@
 namespace ValnoRex.Screensaver;
 
 using System.Linq;using System.Security.Cryptography;using System.Text;using System.Text.RegularExpressions;
-public sealed class RendererCache{public const int Protocol=1;public const long DownloadLimit=64L*1024*1024;public const long ExpandedLimit=128L*1024*1024;readonly string root,bundled,embedded;readonly object gate=new();readonly Dictionary<string,string>state=new();
+public sealed class RendererCache{public const int Protocol=1;public const long DownloadLimit=64L*1024*1024;public const long ExpandedLimit=128L*1024*1024;readonly string root,bundled,embedded,server;readonly object gate=new();readonly Dictionary<string,string>state=new();
 public string Current{get;private set;}="";
 public bool HasStaged{get{lock(gate)return Get("staged").Length>0;}}
-public RendererCache(string root,string bundled){this.root=Path.GetFullPath(root);this.bundled=bundled;Directory.CreateDirectory(root);
+public RendererCache(string root,string bundled,string server="https://runtime.example/api/player-runtime/"){this.root=Path.GetFullPath(root);this.bundled=bundled;this.server=server;Directory.CreateDirectory(root);
 embedded=File.Exists(Path.Combine(bundled,"renderer-version.txt"))?File.ReadAllText(Path.Combine(bundled,"renderer-version.txt")).Trim():"";
 try{foreach(var e in Properties(File.ReadAllText(Path.Combine(root,"state.txt"))))if(Id(e.Value))state[e.Key]=e.Value;}catch(IOException){}catch(ArgumentException){}
 if(Get("base")!=embedded){state.Clear();state["base"]=embedded;}
@@ -27,7 +27,7 @@ public sealed record Manifest(string Version,string Hash,long Bytes);
 public async Task CheckAsync(CancellationToken cancellation)
 {
 using var client=new HttpClient(new HttpClientHandler{AllowAutoRedirect=false}){Timeout=TimeSpan.FromMinutes(3)};
-using var manifest=await client.GetAsync("https://runtime.example/api/player-runtime/manifest",HttpCompletionOption.ResponseHeadersRead,cancellation);
+using var manifest=await client.GetAsync(server+"manifest",HttpCompletionOption.ResponseHeadersRead,cancellation);
 manifest.EnsureSuccessStatusCode();
 await using var input=await manifest.Content.ReadAsStreamAsync(cancellation);
 var buffer=new byte[4097];int used=0;
@@ -35,7 +35,7 @@ while(used<buffer.Length){var n=await input.ReadAsync(buffer.AsMemory(used),canc
 var found=Parse(Encoding.UTF8.GetString(buffer,0,used));
 lock(gate)if(found.Version==embedded||found.Version==Get("active")||found.Version==Get("staged")||found.Version==Get("rejected"))return;
 var archive=Path.Combine(root,"download.tmp");try{
-using var response=await client.GetAsync("https://runtime.example/api/player-runtime/"+found.Version+".zip",HttpCompletionOption.ResponseHeadersRead,cancellation);
+using var response=await client.GetAsync(server+found.Version+".zip",HttpCompletionOption.ResponseHeadersRead,cancellation);
 response.EnsureSuccessStatusCode();
 await using var source=await response.Content.ReadAsStreamAsync(cancellation);
 await using(var file=File.Create(archive)){var content=new byte[65536];long total=0;int n;
