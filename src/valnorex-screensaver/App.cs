@@ -158,7 +158,7 @@ public sealed class App : System.Windows.Application
                 try
                 {
                     var health = await view.CoreWebView2.ExecuteScriptAsync("window.trefRendererHealthy===true");
-                    if (health == "true") { healthySince ??= System.DateTime.UtcNow; }
+                    if (health == "true") { healthySince ??= System.DateTime.UtcNow; unhealthySince = System.DateTime.UtcNow; }
                     else
                     {
                         healthySince = null;
