@@ -19,7 +19,7 @@ public static Dictionary<string,string>Properties(string text){var r=new Diction
 public static Manifest Parse(string text)
 {
     var file=Properties(text);
-    var unsupported=!long.TryParse(file.GetValueOrDefault("bytes"),out var bytes)||file.Count!=4||file.GetValueOrDefault("protocol")!="1"||!Id(file.GetValueOrDefault("version",""))||!Id(file.GetValueOrDefault("sha256",""))||bytes<1||bytes>DownloadLimit;
+    var unsupported=!long.TryParse(file.GetValueOrDefault("bytes"),out var bytes)||file.Count!=4||file.GetValueOrDefault("protocol")!=Protocol.ToString()||!Id(file.GetValueOrDefault("version",""))||!Id(file.GetValueOrDefault("sha256",""))||bytes<1||bytes>DownloadLimit;
     if(unsupported)throw new ArgumentException("Niet ondersteund webspelerpakket.");
     return new(file["version"],file["sha256"],bytes);
 }
